@@ -1,5 +1,6 @@
 using System;
 using System.Drawing.Printing;
+using ErrorModel = _IXDEZA;
 
 namespace ErrorHandling2
 {

@@ -33,6 +33,7 @@ namespace _IXDEZA
         public const string CompositionedidPhotoName = "{0}-{1}-排版.jpg";
 
         internal static string DnpIvtCode = "654654-";
+        internal static string IxvonoIvtCode = "654654";
 
         public static List<string> SupportedFileExtensions = new List<string>() { ".jpg", ".jpeg", ".png", ".bmp" };
 

@@ -447,14 +447,14 @@ namespace _IXDEZA
                 MaskVisible = true;
                 GetFinalIDPhoto();
                 ImageUtil.SaveToPng(orgCutBmpFinal, Path.Combine(selectDir, OrgCutImageName), -1);
-                ImageUtil.SaveToJpeg(finalpic, Path.Combine(selectDir, LargeIDPhotoName), 100, spec.DPI);
+                ImageUtil.SaveToJpeg(finalpic, Path.Combine(selectDir, LargeIDPhotoName), 100, dpi: spec.DPI);
                 //变化的尺寸也有DPI值
                 Bitmap changedSizeAndDPI = ImageUtil.ChangeImgSize(finalpic, this.Spec.PixelWidth, this.Spec.PixelHeight, PixelFormat.Undefined, false);
                 // Only the spec-size photo is encoded within the spec's minimum and maximum file
                 // size in bytes.
                 ImageUtil.SaveToJpeg(changedSizeAndDPI, Path.Combine(selectDir, ActualIDphotoName), spec.MinFileSizeByte, spec.MaxFileSizeByte, spec.DPI);
                 Bitmap compositionBmp = CompositionTool.Composition(changedSizeAndDPI, spec.DPI);
-                ImageUtil.SaveToJpeg(compositionBmp, Path.Combine(selectDir, CompositionedidPhotoName), 100, spec.DPI);
+                ImageUtil.SaveToJpeg(compositionBmp, Path.Combine(selectDir, CompositionedidPhotoName), 100, dpi: spec.DPI);
                 changedSizeAndDPI.Dispose();
                 compositionBmp.Dispose();
                 MaskVisible = false;
@@ -773,7 +773,7 @@ namespace _IXDEZA
                 // are converted first.
                 if(temp.PixelFormat!= PixelFormat.Format32bppArgb)
                 {
-                  temp = ImageUtil.ConvertPixelFormat(temp, PixelFormat.Format32bppArgb);                
+                  temp = ImageUtil.ConvertPixelFormat(temp, PixelFormat.Format32bppArgb, false);                
                 }
                 BitmapBytesCache tempbbc = new BitmapBytesCache(temp);
 

@@ -12,12 +12,6 @@ using System.Windows.Controls;
 
 namespace _IXDEZA
 {
-	public enum RechargeOption
-	{
-		option900,
-		option6299
-	}
-
 	public class PaymentData
 	{
 		public string OrderID { get; set; }

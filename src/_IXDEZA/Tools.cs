@@ -22,7 +22,7 @@ namespace _IXDEZA
             });
         }
 
-        public static void TryCatchShell(Action Todo, Action<Exception> failed = null, bool showMessageBox = true)
+        public static void TryCatchShell(Action Todo, Action<Exception> failed = null, bool saveLog = true)
         {
             try
             {

@@ -8,7 +8,6 @@ using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using _IXDEZA.ImageTailor1;
 using ICSharpCode.SharpZipLib.Zip;
 using Image = System.Drawing.Image;
 using Rectangle = System.Drawing.Rectangle;

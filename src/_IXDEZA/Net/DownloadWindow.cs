@@ -6,7 +6,6 @@ using System.ComponentModel;
 using System.Threading;
 using System.Windows;
 
-using _IXDEZA.Utils;
 
 namespace _IXDEZA.Net
 {

@@ -1,0 +1,7 @@
+namespace _IXDEZA.Net.DataTypes
+{
+    public class NoticeInfo
+    {
+        public string content;
+    }
+}
