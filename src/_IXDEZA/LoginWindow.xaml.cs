@@ -84,6 +84,7 @@ namespace _IXDEZA
 			// Only a confirmed code resets the login. A cancel leaves the current attempt running.
 			if (inputWin.ShowDialog() == true) {
 				wXLogin.ResetState(inputWin.IvtCode);
+				ivtCode = inputWin.IvtCode;
 			}
 		}
 	}

@@ -36,6 +36,7 @@ namespace _IXDEZA
             {
                 Application.Current?.Dispatcher.Invoke(() =>
                 {
+                    new LoginWindow() { Owner = (Application.Current as App)?.ProcessWindow }.ShowDialog();
                 });
             }
             catch (HttpException e)

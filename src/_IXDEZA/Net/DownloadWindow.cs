@@ -42,6 +42,7 @@ namespace _IXDEZA.Net
         public DownloadWindow(bool? openDirectory = null)
         {
             InitializeComponent();
+            openDirCB.IsChecked = openDirectory ?? openDirCB.IsChecked;
 
             Downloader.DownloadProgressChanged += Downloader_DownloadProgressChanged;
             Downloader.DownloadFileCompleted += Downloader_DownloadFileCompleted;
