@@ -402,10 +402,15 @@ namespace PhotoProcessing
         #region GetNetWorkBitmap
         private void GetNetWorkBitmap()
         {
-            Logger.Log(GetResourceString(5146) + Spec.ID);
-            Tuple<string, string, Rectangle> returnData = http.GetIDPhotoWM(networkFilename, Spec.ID);
+            Spec requested = Spec;
+            Logger.Log(GetResourceString(5146) + requested.ID);
+            Tuple<string, string, Rectangle> returnData = http.GetIDPhotoWM(networkFilename, requested.ID);
             byte[] foregroundData = new WebClient().DownloadData(returnData.Item1);
             byte[] maskData = new WebClient().DownloadData(returnData.Item2);
+            // A download for a Spec that has since been replaced is dropped, so it cannot
+            // overwrite the newer one's data.
+            if (requested != Spec)
+                return;
             // Kept for GenerateProcessedBitmap, which crops the beauty image with it.
             cropRect = returnData.Item3;
             MemoryStream foregroundStream = new MemoryStream(foregroundData);
@@ -424,6 +429,7 @@ namespace PhotoProcessing
             {
                 bbcPreview = new BitmapBytesCache(preview);
             }
+            preview.Dispose();
             foregroundStream.Dispose();
             maskStream.Dispose();
             foreground.Dispose();
@@ -497,11 +503,12 @@ namespace PhotoProcessing
                     SetProcessing(true);
                     GenerateProcessedBitmap();
                     SetProcessing(false);
-                });
+                }, ex => SetProcessing(false));
         }
 
         private void GenerateProcessedBitmap()
         {
+            Spec requested = spec;
             // Expects at least three URLs, in this order: foreground, mask, beauty source.
             List<string> list = http.GetFinalPics(networkFilename);
 
@@ -516,6 +523,7 @@ namespace PhotoProcessing
             byte[] mask = ImageUtil.GetMaskBuffer(new Bitmap(stream1), true);
             stream1.Close();
 
+            transparentPng?.Dispose();
             transparentPng = (Bitmap)ImageUtil.MergeFGAndMaskToPng(foreground, mask, width, height);
 
             MemoryStream stream2 = new MemoryStream(new WebClient().DownloadData(list[2]));
@@ -545,8 +553,10 @@ namespace PhotoProcessing
 
             previewChanged = true;
             // Marks the final images as built for this Spec, so save, print and StartProcessing
-            // skip the downloads. The Spec setter clears it again.
-            SetBusy(true);
+            // skip the downloads. The Spec setter clears it again, and a Spec set while they were
+            // built leaves it clear.
+            if (requested == spec)
+                SetBusy(true);
             ProcessEvent?.Invoke(this, new ProcessEventArgs(ProcessEventType.PreSaved));
         }
         #endregion
@@ -581,7 +591,7 @@ namespace PhotoProcessing
 
                 SetProcessing(false);
                 ProcessEvent?.Invoke(this, new ProcessEventArgs(ProcessEventType.Saved, selectDir));
-            });
+            }, ex => SetProcessing(false));
         }
         #endregion
 
@@ -613,7 +623,7 @@ namespace PhotoProcessing
 
                 SetProcessing(false);
                 ProcessEvent?.Invoke(this, new ProcessEventArgs(ProcessEventType.Printed));
-            });
+            }, ex => SetProcessing(false));
         }
         #endregion
 

@@ -185,15 +185,18 @@ namespace _IXDEZA
             {
                 // A new spec makes every cached beautified image stale. The cache folder and both
                 // static lists are cleared together so that list indexes and file names stay in
-                // step.
-                string path = ConstValues.TempPath + "\\cache";
-                if(System.IO.Directory.Exists(path))
+                // step. The worker's cache look-up and cache write take the same lock.
+                lock (ListFblevel)
                 {
-                    DirectoryInfo direction = new DirectoryInfo(path);
-                    direction.Delete(true);
+                    string path = ConstValues.TempPath + "\\cache";
+                    if(System.IO.Directory.Exists(path))
+                    {
+                        DirectoryInfo direction = new DirectoryInfo(path);
+                        direction.Delete(true);
+                    }
+                    ListFblevel.Clear();
+                    ListBackgroudColor.Clear();
                 }
-                ListFblevel.Clear();
-                ListBackgroudColor.Clear();
                 spec = value;
                 PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("Spec"));
                 MaskVisible = true;
@@ -433,7 +436,7 @@ namespace _IXDEZA
                 MaskVisible = true;
                 GetFinalIDPhoto();
                 MaskVisible = false;
-            });
+            }, ex => MaskVisible = false);
         }
         /// <summary>
         /// Writes four files into selectDir: the PNG cut-out, the full-size JPEG, the spec-size
@@ -459,7 +462,7 @@ namespace _IXDEZA
                 compositionBmp.Dispose();
                 MaskVisible = false;
                 ProcessEvent?.Invoke(this, new ProcessEventArgs(ProcessEventType.Saved, selectDir));
-            });
+            }, ex => MaskVisible = false);
         }
         public void Print(PrintDialog printDialog)
         {
@@ -485,7 +488,7 @@ namespace _IXDEZA
                 compositionBmp.Dispose();
                 MaskVisible = false;
                 ProcessEvent?.Invoke(this, new ProcessEventArgs(ProcessEventType.Printed));
-            });
+            }, ex => MaskVisible = false);
         }
         #endregion
         #region private
@@ -623,15 +626,17 @@ namespace _IXDEZA
 
 
             // The foreground and mask are merged into the PNG cut-out that Save writes.
+            orgCutBmpFinal?.Dispose();
             orgCutBmpFinal = ImageUtil.MergeFGAndMaskToPng(tempbytes, tempbytes2, width, height);//这个结果留着预览
 
             //去掉描边
             MemoryStream ms3 = new MemoryStream(new WebClient().DownloadData(listfinalurl[2]));
             Bitmap tempbmp3 = new Bitmap(ms3);
-            ImageUtil.CropImage(tempbmp3, CropRectangle, true);
+            ImageUtil.CropImage(tempbmp3, CropRectangle, true).Dispose();
             ms3.Close();
             //得到大头照
             MemoryStream ms4 = new MemoryStream(new WebClient().DownloadData(listfinalurl[3]));
+            finalpic?.Dispose();
             finalpic = new Bitmap(ms4);
 
             // OnceSaved makes later PreSave calls return at once. Only a spec change resets it.
@@ -709,6 +714,7 @@ namespace _IXDEZA
                 catch (Exception ex)
                 {
                     Logger.Log(ex);
+                    MaskVisible = false;
                     // Unlike ThreadPoolTryCatch, every loop failure is reported. The loop then
                     // continues with the next pass.
                     ProcessEvent?.Invoke(this, new ProcessEventArgs(ex));
@@ -724,18 +730,24 @@ namespace _IXDEZA
             // must always grow together. On a hit, the last matching index wins.
             bool isneedRequest=true;
             int index=0;
-            for (int i = 0; i < ListFblevel.Count; i++)
+            lock (ListFblevel)
             {
-                if(ListFblevel[i]==fBLevel&&ListBackgroudColor[i]==color)
+                for (int i = 0; i < ListFblevel.Count; i++)
                 {
-                    isneedRequest = false;
-                    index = i;
+                    if(ListFblevel[i]==fBLevel&&ListBackgroudColor[i]==color)
+                    {
+                        isneedRequest = false;
+                        index = i;
+                    }
+                }
+                if (isneedRequest)
+                {
+                    ListFblevel.Add(fBLevel);
+                    ListBackgroudColor.Add(color);
                 }
             }
             if (isneedRequest)
             {
-                ListFblevel.Add(this.FBLevel);
-                ListBackgroudColor.Add(color);
                 Logger.Log("ProcessIdPhoto "+fBLevel.ToString());
                 List<string> list_beautifulURL = cookiedHttp.GetbeautifulPic(occkey, fBLevel, color);//这个链接得到大头照美化结果
                 byte[] bytes_beautifulbmp = new WebClient().DownloadData(list_beautifulURL[0]);
@@ -743,13 +755,16 @@ namespace _IXDEZA
              
                 MemoryStream ms_dic = new MemoryStream(bytes_beautifulbmp);
                 Beautiful_MemoryStream= new Bitmap(ms_dic);
-                if (!Directory.Exists(CachedPath))
+                lock (ListFblevel)
                 {
-                    Directory.CreateDirectory(CachedPath);
+                    if (!Directory.Exists(CachedPath))
+                    {
+                        Directory.CreateDirectory(CachedPath);
+                    }
+                    // The index is Count - 1 after the Add. For example, the third new pair is written
+                    // as 2.png.
+                    Beautiful_MemoryStream.Save(CachedPath + "\\" + (ListFblevel.Count - 1) + ".png");
                 }
-                // The index is Count - 1 after the Add. For example, the third new pair is written
-                // as 2.png.
-                Beautiful_MemoryStream.Save(CachedPath + "\\" + (ListFblevel.Count - 1) + ".png");
             }
             else
             {
@@ -786,6 +801,12 @@ namespace _IXDEZA
                 // cleared.
                 if (P5 != null && p3 != null)
                 {
+                    // The replaced results are disposed, except the headshot itself, which both
+                    // hold before the first beautify.
+                    if (p5 != beautifulpic)
+                        p5?.Dispose();
+                    if (p3 != beautifulpic && p3 != Beautiful_MemoryStream)
+                        p3?.Dispose();
                     P5 = ImageUtil.BytesToBitmapRgb24(beautiful_bytes, width, height);//原生大头照结果，不会有黑边
                     P3 = Beautiful_MemoryStream;
                 }
@@ -821,6 +842,10 @@ namespace _IXDEZA
                     P3?.Dispose();
                     P5?.Dispose();
                     P6?.Dispose();
+                    finalpic?.Dispose();
+                    orgCutBmpFinal?.Dispose();
+                    beautifulpic?.Dispose();
+                    Beautiful_MemoryStream?.Dispose();
 
 
                 }

@@ -203,9 +203,8 @@ namespace _IXDEZA
         }
 
         /// <summary>
-        /// A null array gives an empty collection. Every element is added whatever maxCount is.
-        /// maxCount only chooses which SpecCollection constructor is called, with -1 selecting the
-        /// parameterless one.
+        /// A null array gives an empty collection. maxCount is the collection's capacity, so the
+        /// elements past it are ignored; -1 selects the parameterless constructor.
         /// </summary>
         public static SpecCollection FromJArrayResponse(JArray ja, int maxCount = -1)
         {

@@ -35,7 +35,7 @@ namespace _IXDEZA
             if (Count > Capacity)
                 throw new Exception("Count > Capacity");
 
-            if (Count == Capacity + 1)
+            if (Count == Capacity)
                 return;
 
             base.Add(spec);
@@ -44,7 +44,7 @@ namespace _IXDEZA
         public new void Insert(int index, Spec spec)
         {
             base.Insert(index, spec);
-            for (int i = Capacity; i < Count; i++)
+            for (int i = Count - 1; i >= Capacity; i--)
             {
                 RemoveAt(i);
             }

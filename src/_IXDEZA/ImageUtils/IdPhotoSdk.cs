@@ -135,31 +135,38 @@ namespace _IXDEZA.ImageUtils
                     int width = cache.Width;
                     IntPtr idprr = JY_IDP_CreateIDPResult();
                     IntPtr st_ptr = GetFgArray(cache.Foreground, width, height, 3);
+                    try
+                    {
+                        // RoughCrop fills idprr, which the mask, foreground and beauty calls below
+                        // read, so it must run first.
+                        int result = JY_IDP_RoughCrop(_Handle, st_ptr, 1, idprr);
 
-                    // RoughCrop fills idprr, which the mask, foreground and beauty calls below
-                    // read, so it must run first.
-                    int result = JY_IDP_RoughCrop(_Handle, st_ptr, 1, idprr);
+                        if (result != 0)
+                            throw new ErrorException(result);
 
-                    if (result != 0)
-                        throw new ErrorException(result);
+                        int error = JY_IDP_SetSrcMaskFg(_Handle, 0, cache.Mask, cache.Foreground);
+                        if (error != 0)
+                            throw new ErrorException(new Error(12, "无法获得图像的起始地址"));
 
-                    int error = JY_IDP_SetSrcMaskFg(idprr, 0, cache.Mask, cache.Foreground);
-                    if (error != 0)
-                        throw new ErrorException(new Error(12, "无法获得图像的起始地址"));
+                        // Output holds 3 bytes per pixel for the foreground and 1 for the mask:
+                        // 640x480 gives 921600 and 307200 bytes.
+                        byte[] res_fg = new byte[height * width * 3];
+                        byte[] res_mask = new byte[height * width];
 
-                    // Output holds 3 bytes per pixel for the foreground and 1 for the mask:
-                    // 640x480 gives 921600 and 307200 bytes.
-                    byte[] res_fg = new byte[height * width * 3];
-                    byte[] res_mask = new byte[height * width];
+                        int error2 = JY_IDP_Do91Beauty(_Handle, idprr, 0, fBLevel, res_mask, res_fg);
 
-                    int error2 = JY_IDP_Do91Beauty(_Handle, idprr, 0, fBLevel, res_mask, res_fg);
+                        if (error2 != 0)
+                            throw new ErrorException(error2);
 
-                    if (error2 != 0)
-                        throw new ErrorException(error2);
-
-                    JY_IDP_DeleteIDPResult(idprr);
-
-                    return new BitmapBytesCache(res_fg, res_mask, width, height);
+                        return new BitmapBytesCache(res_fg, res_mask, width, height);
+                    }
+                    finally
+                    {
+                        // The result and both blocks of GetFgArray are freed on every path.
+                        JY_IDP_DeleteIDPResult(idprr);
+                        Marshal.FreeHGlobal(Marshal.PtrToStructure<RawImageInfo>(st_ptr).Data);
+                        Marshal.FreeHGlobal(st_ptr);
+                    }
                 }
             }
             catch(AccessViolationException ex)
@@ -188,11 +195,13 @@ namespace _IXDEZA.ImageUtils
             if (this.disposed)
                 return;
 
-            // _Handle is static, so this deletes the handle shared by every caller.
+            // _Handle is static, so this deletes the handle shared by every caller. It is reset so
+            // that the next Initialize creates a new one.
             Tools.TryCatchShell(() =>
             {
                 if (_Handle != IntPtr.Zero)
                     JY_IDP_DeleteHandle(_Handle);
+                _Handle = IntPtr.Zero;
             }, null, true);
 
             this.disposed = true;

@@ -118,12 +118,15 @@ namespace _IXDEZA.ImageUtils
             }
             System.Drawing.Image img = System.Drawing.Image.FromStream(new MemoryStream(bt));
             // Redrawing onto a fresh Format32bppArgb canvas gives BitmapBytesCache the same pixel
-            // layout whatever the source format. The PNG round trip supplies only the size.
+            // layout whatever the source format. The PNG round trip supplies only the size, and
+            // the source is drawn at that size, one to one, whatever its resolution.
             var nbit = new System.Drawing.Bitmap(img.Width, img.Height, PixelFormat.Format32bppArgb);
             var graphic = Graphics.FromImage(nbit);
-            graphic.DrawImage(bit, new System.Drawing.Point(0, 0));
+            graphic.DrawImage(bit, 0, 0, img.Width, img.Height);
             graphic.Dispose();
+            img.Dispose();
             var cache = new BitmapBytesCache(nbit);
+            nbit.Dispose();
             return MergeFGAndMaskToPng(cache.Foreground, cache.Mask, cache.Width, cache.Height);
         }
 
@@ -153,7 +156,7 @@ namespace _IXDEZA.ImageUtils
             var bmp = new Bitmap(width, height, PixelFormat.Format24bppRgb);
             using (var g = GetHQGraphicsFromImage(bmp))
                 g.FillRectangle(brush, 0, 0, width, height);
-            return GetBGR24Buffer(bmp);
+            return GetBGR24Buffer(bmp, true);
         }
 
         /// <summary>
@@ -702,7 +705,7 @@ namespace _IXDEZA.ImageUtils
         /// <param name="height">指定高度</param>
         public static void ChangeImgSize(string sourceImagePath, string resizedImagePath, int width, int height)
         {
-            SaveToJpeg(ChangeImgSize(new Bitmap(sourceImagePath), width, height, disposeSourceImage: false), resizedImagePath, 100);
+            SaveToJpeg(ChangeImgSize(new Bitmap(sourceImagePath), width, height, disposeSourceImage: true), resizedImagePath, 100, disposeImage: true);
         }
 
         /// <summary>
@@ -851,10 +854,13 @@ namespace _IXDEZA.ImageUtils
                     break;
                 }
             }
+            if (disposeImage)
+                bitmap.Dispose();
             // Quality is below 10 only when no attempt came in at or under maxFileSize. A break
             // always leaves it at 37 or more.
             if (quality < 10)
             {
+                File.Delete(tmpFile);
                 throw new InvalidOperationException("minFileSize太小，无法满足");
             }
             // The destination was deleted at the start because File.Move throws when the target
