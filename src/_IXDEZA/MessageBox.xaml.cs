@@ -139,7 +139,7 @@ namespace _IXDEZA
 			{
 				try
 				{
-					result = new MessageBox(messageBoxText, caption, button, icon: icon, neverShowCBVisible: false) { AllowClose = allowClose }.ShowDialog();
+					result = new MessageBox(messageBoxText, caption, button, icon: icon, neverShowCBVisible: neverShowCBVisible) { AllowClose = allowClose }.ShowDialog();
 				}
 				catch { }
 			}));
@@ -164,7 +164,7 @@ namespace _IXDEZA
 				try
 				{
 					// CenterOwner here overrides the CenterScreen set in the XAML.
-					result = new MessageBox(messageBoxText, caption, button, icon, neverShowCBVisible: false) { AllowClose = allowClose, Owner = owner, WindowStartupLocation = WindowStartupLocation.CenterOwner }.ShowDialog();
+					result = new MessageBox(messageBoxText, caption, button, icon, neverShowCBVisible: neverShowCBVisible) { AllowClose = allowClose, Owner = owner, WindowStartupLocation = WindowStartupLocation.CenterOwner }.ShowDialog();
 				}
 				catch { }
 			}));

@@ -66,6 +66,8 @@ namespace _IXDEZA
 		public void InitializeSpecs(Dictionary<string, SpecCollection> classifiedSpecs)
 		{
 			foreach (var specListBox in specListBoxes) {
+				// Items can only be cleared once no ItemsSource is bound, as after a search.
+				specListBox.ItemsSource = null;
 				specListBox.Items?.Clear();
 			}
 
@@ -154,13 +156,15 @@ namespace _IXDEZA
 		}
 
 		/// <summary>
-		/// A click on the dimmed backdrop dismisses the search overlay and drops the search pick.
+		/// A click on the dimmed backdrop dismisses the search overlay and drops the search pick. A
+		/// pick in a category list stays, as that list still shows it.
 		/// </summary>
 		private void Grid_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
 		{
 			SearchResultVisible = false;
+			if (searchResultLB.SelectedIndex != -1)
+				SelectedSpec = null;
 			searchResultLB.SelectedIndex = -1;
-			SelectedSpec = null;
 		}
 	}
 }

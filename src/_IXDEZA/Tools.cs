@@ -32,12 +32,14 @@ namespace _IXDEZA
             {
                 Logger.Log(e);
             }
-            catch (LoginRequiredException)
+            catch (LoginRequiredException e)
             {
+                Logger.Log(e);
                 Application.Current?.Dispatcher.Invoke(() =>
                 {
                     new LoginWindow() { Owner = (Application.Current as App)?.ProcessWindow }.ShowDialog();
                 });
+                if (failed != null) failed(e);
             }
             catch (HttpException e)
             {
@@ -67,8 +69,8 @@ namespace _IXDEZA
         {
             Logger.Log($"静默下载{url}到{filename}");
             ThreadPoolTryCatch(() => {
-                WebClient client = new WebClient();
-                client.DownloadFile(url, filename);
+                using (WebClient client = new WebClient())
+                    client.DownloadFile(url, filename);
                 if (openFile)
                 {
                     Process.Start(filename);
@@ -170,7 +172,8 @@ namespace _IXDEZA
             }
             return newFilename;
         }
-        private static Regex filenameNumReg = new Regex(@"\([0-9]{1,3}\)");
+        // Right to left, so the number appended last is the one matched.
+        private static Regex filenameNumReg = new Regex(@"\([0-9]{1,3}\)", RegexOptions.RightToLeft);
 
         public static void UploadErrorFile(string filePath, bool resetSetting = false)
         {

@@ -277,6 +277,7 @@ namespace _IXDEZA.Net
                         {
                             throw ex;
                         }
+                        (ex as WebException)?.Response?.Close();
                     }
                 }
 
@@ -331,7 +332,7 @@ namespace _IXDEZA.Net
             }
             catch (Exception)
             {
-
+                throw;
             }
 
             return null;
@@ -478,7 +479,7 @@ namespace _IXDEZA.Net
         public SpecCollection SearchSpecs(string keyword)
         {
             JObject backBean = (JObject)JsonConvert.DeserializeObject(
-                GET(CookiedHttp.SearchSpecsUrl + "?keyword=" + keyword));
+                GET(CookiedHttp.SearchSpecsUrl + "?keyword=" + Uri.EscapeDataString(keyword)));
 
             return Spec.FromJArrayResponse((JArray)backBean["result"], -1);
         }

@@ -78,9 +78,9 @@ namespace _IXDEZA.Net
                     });
                 }, ex =>
                 {
-                    // An abort from Window_Closing also lands here; its message is filtered so
-                    // closing shows no failure tip.
-                    if (ex.Message != "正在终止线程")
+                    // An abort from Window_Closing may also land here; this thread is then being
+                    // aborted, so closing shows no failure tip.
+                    if ((Thread.CurrentThread.ThreadState & ThreadState.AbortRequested) == 0)
                     {
                         SetTip("下载失败：" + ex.Message);
                     }
@@ -167,7 +167,7 @@ namespace _IXDEZA.Net
                         {
                             if (i.Type == TransferType.download)
                             {
-                                Tools.OpenDirectory(FileInfos[0].Filename, true);
+                                Tools.OpenDirectory(i.Filename, true);
                                 break;
                             }
                         }
@@ -179,8 +179,11 @@ namespace _IXDEZA.Net
                     bool? res = MessageBox.Show(this, $@"有{fileIndex - completedCount}个文件传输失败，是否重试？", "确认", MessageBoxButton.YesNo);
                     if (res == true)
                     {
-                        // Failed files are retried in a new window while this one closes.
-                        DownloadWindow retryWindow = new DownloadWindow(null);
+                        // Failed files are retried in a new window while this one closes. It takes
+                        // over this window's settings and LastFileCompleted subscribers.
+                        DownloadWindow retryWindow = new DownloadWindow(openDirCB.IsChecked);
+                        retryWindow.LastFileCompleted += LastFileCompleted;
+                        retryWindow.update = update;
                         retryWindow.TransferFiles(errorFileInfos);
                         retryWindow.Show();
                     }
@@ -221,7 +224,9 @@ namespace _IXDEZA.Net
                     Downloader.Dispose();
                     try { asyncThread?.Abort(); } catch (Exception) { }
                     // Read before the background loop, because fileIndex may change after closing.
-                    string currentFileName = FileInfos[fileIndex].Filename;
+                    // Only a partial download is deleted: an upload's file is the user's own, and
+                    // while the link is still being fetched there is no file yet.
+                    string currentFileName = FileInfos?[fileIndex].Type == TransferType.download ? FileInfos[fileIndex].Filename : null;
                     Tools.ThreadPoolTryCatch(() =>
                     {
                         // The cancelled file may still be locked, so deletion is retried for up to
@@ -230,7 +235,7 @@ namespace _IXDEZA.Net
                         {
                             Thread.Sleep(200);
                             if (!File.Exists(currentFileName)) break;
-                            File.Delete(currentFileName);
+                            try { File.Delete(currentFileName); } catch (IOException) { }
                         }
                     });
                 }

@@ -21,7 +21,8 @@ namespace _IXDEZA.Net
         private WxLoginParasGetter wxLoginParasGetter;
 
         /// <summary>
-        /// Only one login thread runs at a time. StartLoginThread aborts a live one first.
+        /// Only one login thread runs at a time. StartLoginThread aborts a live one first, unless
+        /// it is the login thread itself restarting, which then simply ends.
         /// </summary>
         private Thread loginThread;
 
@@ -86,7 +87,7 @@ namespace _IXDEZA.Net
 
         private void StartLoginThread()
         {
-            if (loginThread != null && loginThread.IsAlive)
+            if (loginThread != null && loginThread.IsAlive && loginThread != Thread.CurrentThread)
             {
                 loginThread.Abort();
             }
@@ -109,7 +110,7 @@ namespace _IXDEZA.Net
                     WxLoginParas = wxLoginParasGetter();
                 }
                 string uuid = GetUuid(WxLoginParas);
-                WxLoginResult?.Invoke(this, new WxLoginResultEventArgs(QrCodeUrl + "/" + uuid));
+                WxLoginResult?.Invoke(this, new WxLoginResultEventArgs(QrCodeUrl + uuid));
                 string wxCode = CheckWXLoginResult(GetLoginResultUrl + "?uuid=" + uuid);
                 if (!string.IsNullOrEmpty(wxCode))
                 {
