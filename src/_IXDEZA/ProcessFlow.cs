@@ -836,8 +836,8 @@ namespace _IXDEZA
                     {
                         ProcessThread.Abort();
                     }
-                    // The bitmaps are disposed through their properties. The ProcessFlow must not
-                    // be used after Dispose.
+                    // The previews' bitmaps are disposed through their properties, the others
+                    // through their fields. The ProcessFlow must not be used after Dispose.
                     P2?.Dispose();
                     P3?.Dispose();
                     P5?.Dispose();

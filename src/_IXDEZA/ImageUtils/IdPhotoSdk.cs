@@ -65,8 +65,8 @@ namespace _IXDEZA.ImageUtils
         public static void Initialize()
         {
             bool flag = false;
-            // The handle is only ever set from zero to a created value, so a nonzero value lets
-            // callers skip the lock.
+            // The handle is set from zero to a created value, and only Dispose sets it back to
+            // zero, so a nonzero value lets callers skip the lock.
             if (_Handle != IntPtr.Zero)
                 return;
 
