@@ -1,6 +1,6 @@
 using _IXDEZA;
 using _IXDEZA.ImageUtils;
-using ErrorHandling2;
+using ErrorHandling;
 using Xunit;
 
 namespace IXDEZA.Tests

@@ -4,7 +4,7 @@ using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
 using System.Security;
 using System.Threading;
-using ErrorHandling2;
+using ErrorHandling;
 
 namespace _IXDEZA.ImageUtils
 {

@@ -2,7 +2,7 @@ using System;
 using System.Drawing.Printing;
 using ErrorModel = _IXDEZA;
 
-namespace ErrorHandling2
+namespace ErrorHandling
 {
     class ErrorException : Exception
     {
