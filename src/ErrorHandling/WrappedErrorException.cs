@@ -8,19 +8,19 @@ namespace ErrorHandling
     {
         private _IXDEZA.Error wrappedError;
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining), SpecialName]
+        [MethodImpl(MethodImplOptions.NoInlining), SpecialName]
         public _IXDEZA.Error GetWrappedError()
         {
             return this.wrappedError;
         }
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining), SpecialName]
+        [MethodImpl(MethodImplOptions.NoInlining), SpecialName]
         public void SetWrappedError(_IXDEZA.Error e)
         {
             this.wrappedError = e;
         }
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public WrappedErrorException(_IXDEZA.Error e)
         {
             this.SetWrappedError(e);
@@ -31,19 +31,19 @@ namespace ErrorHandling
         /// constructor passes the record's message on, so the other two leave Message at the
         /// Exception default.
         /// </summary>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public WrappedErrorException(_IXDEZA.Error e, Exception o)
             : base(e.Message, o)
         {
             this.SetWrappedError(e);
         }
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public WrappedErrorException(int e)
         {
             // The record is whatever Error.GetError returns for this code; nothing here checks it
             // before storing.
-            this.SetWrappedError((_IXDEZA.Error)_IXDEZA.Error.GetError(e));
+            this.SetWrappedError(_IXDEZA.Error.GetError(e));
         }
     }
 }
