@@ -73,12 +73,12 @@ namespace _IXDEZA
         readonly object SmallIDPhotoLock = new object();
         readonly object LargeIDPhotoLock = new object();
         private BitmapSource originalImageThumb;
-        private Bitmap p2;
+        private Bitmap originalCutBitmap;
         private BitmapSource originalCutThumb;
-        private Bitmap p3;
+        private Bitmap iDPhotoBitmap;
         private BitmapSource iDPhotoPreviewBS;
         private BitmapSource largeIDPhotoPreviewBS;
-        private Bitmap p5;
+        private Bitmap largeIDPhotoBitmap_OG;
         private BitmapSource largeIDPhotoPreviewBS_OG;
 
         private Thread ProcessThread;
@@ -94,7 +94,7 @@ namespace _IXDEZA
         private bool maskVisible;
 
 
-        private Bitmap p6;
+        private Bitmap compositionBitmap;
         private BitmapSource compositionPreviewBS;
         #endregion
         #region property
@@ -204,8 +204,8 @@ namespace _IXDEZA
                 // already shown therefore stay until the next headshot arrives.
                 IDPhotoPreviewBS = null;//大头照预览置空；
                 beautifulpic = null;//待美化大头照置空；
-                P3 = null;
-                P5 = null;
+                IDPhotoBitmap = null;
+                LargeIDPhotoBitmap_OG = null;
                 // This is the only place that requests a headshot. No headshot is fetched until a
                 // spec has been set.
                 needGetIDPhoto = true;
@@ -264,20 +264,20 @@ namespace _IXDEZA
         /// <summary>
         /// 原图抠图结果
         /// </summary>
-        Bitmap P2
+        Bitmap OriginalCutBitmap
         {
             get
             {
-                return p2;
+                return originalCutBitmap;
             }
             set
             {
-                p2 = value;
-                if (p2 != null)
+                originalCutBitmap = value;
+                if (originalCutBitmap != null)
                 {
-                    OriginalCutThumb = ImageUtil.BitmapToBitmapSource(p2);
+                    OriginalCutThumb = ImageUtil.BitmapToBitmapSource(originalCutBitmap);
                 }
-                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("P2"));
+                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("OriginalCutBitmap"));
             }
         }
        
@@ -299,25 +299,25 @@ namespace _IXDEZA
         /// <summary>
         /// 待美化大头照
         /// </summary>
-        Bitmap P3
+        Bitmap IDPhotoBitmap
         {
             get
             {
-                return p3;
+                return iDPhotoBitmap;
             }
             set
             {
-                p3 = value;
-                if (p3 != null)
+                iDPhotoBitmap = value;
+                if (iDPhotoBitmap != null)
                 {
-                    IDPhotoPreviewBS = ImageUtil.BitmapToBitmapSource(p3);
+                    IDPhotoPreviewBS = ImageUtil.BitmapToBitmapSource(iDPhotoBitmap);
                     // Requires Spec to be non-null. The photo is scaled to the spec's exact pixel
                     // size before the print layout is composed at the spec DPI.
-                    Bitmap changedSizeAndDPI = ImageUtil.ChangeImgSize(p3, this.Spec.PixelWidth, this.Spec.PixelHeight, PixelFormat.Undefined, false);
-                    P6 = CompositionTool.Composition(changedSizeAndDPI, this.Spec.DPI);
+                    Bitmap changedSizeAndDPI = ImageUtil.ChangeImgSize(iDPhotoBitmap, this.Spec.PixelWidth, this.Spec.PixelHeight, PixelFormat.Undefined, false);
+                    CompositionBitmap = CompositionTool.Composition(changedSizeAndDPI, this.Spec.DPI);
                     changedSizeAndDPI.Dispose();
                 }
-                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("P3"));
+                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("IDPhotoBitmap"));
             }
         }
         /// <summary>
@@ -358,20 +358,20 @@ namespace _IXDEZA
         /// <summary>
         /// 原生大头照
         /// </summary>
-        Bitmap P5
+        Bitmap LargeIDPhotoBitmap_OG
         {
             get
             {
-                return p5;
+                return largeIDPhotoBitmap_OG;
             }
             set
             {
-                p5 = value;
-                if(p5!=null)
+                largeIDPhotoBitmap_OG = value;
+                if(largeIDPhotoBitmap_OG!=null)
                 {
-                    LargeIDPhotoPreviewBS_OG = ImageUtil.BitmapToBitmapSource(p5);
+                    LargeIDPhotoPreviewBS_OG = ImageUtil.BitmapToBitmapSource(largeIDPhotoBitmap_OG);
                 }
-                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("P5"));
+                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("LargeIDPhotoBitmap_OG"));
             }
         }
         /// <summary>
@@ -391,20 +391,20 @@ namespace _IXDEZA
         }
         
 
-        Bitmap P6
+        Bitmap CompositionBitmap
         {
             get
             {
-                return p6;
+                return compositionBitmap;
             }
             set
             {
-                p6 = value;
-                if (p6 != null)
+                compositionBitmap = value;
+                if (compositionBitmap != null)
                 {
-                    CompositionPreviewBS = ImageUtil.BitmapToBitmapSource(p6);
+                    CompositionPreviewBS = ImageUtil.BitmapToBitmapSource(compositionBitmap);
                 }
-                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("P6"));
+                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("CompositionBitmap"));
             }
         }
         public BitmapSource CompositionPreviewBS
@@ -581,11 +581,12 @@ namespace _IXDEZA
             }
             lock (LargeIDPhotoLock)
             {
-                // The p3 field is written directly, so the P3 setter's preview and composition
-                // sheet are not built yet. They are built once beautifying assigns P3. P5 goes
-                // through its setter so the unbeautified large preview appears at once.
-                p3 = beautifulpic;
-                P5 = beautifulpic;
+                // The iDPhotoBitmap field is written directly, so the IDPhotoBitmap setter's preview
+                // and composition sheet are not built yet. They are built once beautifying assigns
+                // IDPhotoBitmap. LargeIDPhotoBitmap_OG goes through its setter so the unbeautified
+                // large preview appears at once.
+                iDPhotoBitmap = beautifulpic;
+                LargeIDPhotoBitmap_OG = beautifulpic;
             }
             LargeIDPhotomsFg.Dispose();
             LargeIDPhotomsMask.Dispose();
@@ -689,18 +690,18 @@ namespace _IXDEZA
                     #endregion
                     #region  若需要美化
 
-                    // beautifulpic and p3 are both set only by GetIDPhotoWM and cleared by a spec
-                    // change. Beautifying therefore waits for a headshot for the current spec.
-                    if (needBeautify && beautifulpic != null && p3 != null)
+                    // beautifulpic and iDPhotoBitmap are both set only by GetIDPhotoWM and cleared by
+                    // a spec change. Beautifying therefore waits for a headshot for the current spec.
+                    if (needBeautify && beautifulpic != null && iDPhotoBitmap != null)
                     {
                         needBeautify = false;
                         Logger.Log("Beautify");
                         MaskVisible = true;
                         ProcessIDPhoto(SelectBackground, fBLevel, ossKey);
                         processChangecolor(SelectBackground);                      
-                        if (p3 != null)
+                        if (iDPhotoBitmap != null)
                         {
-                            ImageUtil.SaveToTempPath(p3, "BeautifiedIDPhotoImage.jpg");
+                            ImageUtil.SaveToTempPath(iDPhotoBitmap, "BeautifiedIDPhotoImage.jpg");
                         }
                         MaskVisible = false;
                     }
@@ -754,7 +755,7 @@ namespace _IXDEZA
                 picname = list_beautifulURL[1];
              
                 MemoryStream ms_dic = new MemoryStream(bytes_beautifulbmp);
-                Beautiful_MemoryStream= new Bitmap(ms_dic);
+                Beautiful_Bitmap= new Bitmap(ms_dic);
                 lock (ListFblevel)
                 {
                     if (!Directory.Exists(CachedPath))
@@ -763,17 +764,17 @@ namespace _IXDEZA
                     }
                     // The index is Count - 1 after the Add. For example, the third new pair is written
                     // as 2.png.
-                    Beautiful_MemoryStream.Save(CachedPath + "\\" + (ListFblevel.Count - 1) + ".png");
+                    Beautiful_Bitmap.Save(CachedPath + "\\" + (ListFblevel.Count - 1) + ".png");
                 }
             }
             else
             {
-                // If the pair is listed but its file is gone, Beautiful_MemoryStream keeps
+                // If the pair is listed but its file is gone, Beautiful_Bitmap keeps
                 // whatever bitmap it held before.
                 if (File.Exists(CachedPath + "\\" + index.ToString() + ".png"))
                 {
                     MemoryStream  ms = new MemoryStream(File.ReadAllBytes(CachedPath + "\\" + index.ToString() + ".png"));
-                    Beautiful_MemoryStream = new Bitmap(ms);
+                    Beautiful_Bitmap = new Bitmap(ms);
                 }
             }
         }
@@ -796,19 +797,19 @@ namespace _IXDEZA
 
                 byte[] beautiful_bytes = ImageUtil.ComposeBackground(tempbbc.Foreground, color.Brush, tempbbc.Mask, width, height);//根据需要插入背景色的id，输出换完色后的图
 
-                // P5 receives beautifulpic composed on the selected colour. P3 receives the
-                // server's beautified image. Both are skipped while a spec change has them
-                // cleared.
-                if (P5 != null && p3 != null)
+                // LargeIDPhotoBitmap_OG receives beautifulpic composed on the selected colour.
+                // IDPhotoBitmap receives the server's beautified image. Both are skipped while a spec
+                // change has them cleared.
+                if (LargeIDPhotoBitmap_OG != null && iDPhotoBitmap != null)
                 {
                     // The replaced results are disposed, except the headshot itself, which both
                     // hold before the first beautify.
-                    if (p5 != beautifulpic)
-                        p5?.Dispose();
-                    if (p3 != beautifulpic && p3 != Beautiful_MemoryStream)
-                        p3?.Dispose();
-                    P5 = ImageUtil.BytesToBitmapRgb24(beautiful_bytes, width, height);//原生大头照结果，不会有黑边
-                    P3 = Beautiful_MemoryStream;
+                    if (largeIDPhotoBitmap_OG != beautifulpic)
+                        largeIDPhotoBitmap_OG?.Dispose();
+                    if (iDPhotoBitmap != beautifulpic && iDPhotoBitmap != Beautiful_Bitmap)
+                        iDPhotoBitmap?.Dispose();
+                    LargeIDPhotoBitmap_OG = ImageUtil.BytesToBitmapRgb24(beautiful_bytes, width, height);//原生大头照结果，不会有黑边
+                    IDPhotoBitmap = Beautiful_Bitmap;
                 }
             }           
         }
@@ -822,7 +823,7 @@ namespace _IXDEZA
         #endregion
         #region Dispose
         string CachedPath = ConstValues.TempPath + "\\cache";
-        Bitmap Beautiful_MemoryStream;
+        Bitmap Beautiful_Bitmap;
         protected virtual void Dispose(bool disposing)
         {
             if (!disposedValue)
@@ -838,14 +839,14 @@ namespace _IXDEZA
                     }
                     // The previews' bitmaps are disposed through their properties, the others
                     // through their fields. The ProcessFlow must not be used after Dispose.
-                    P2?.Dispose();
-                    P3?.Dispose();
-                    P5?.Dispose();
-                    P6?.Dispose();
+                    OriginalCutBitmap?.Dispose();
+                    IDPhotoBitmap?.Dispose();
+                    LargeIDPhotoBitmap_OG?.Dispose();
+                    CompositionBitmap?.Dispose();
                     finalpic?.Dispose();
                     orgCutBmpFinal?.Dispose();
                     beautifulpic?.Dispose();
-                    Beautiful_MemoryStream?.Dispose();
+                    Beautiful_Bitmap?.Dispose();
 
 
                 }
