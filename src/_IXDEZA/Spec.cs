@@ -174,7 +174,7 @@ namespace _IXDEZA
             // whole kilobytes rounded down. For example, 5000 bytes gives 4, not 4.88.
             MaxFileSize = MaxFileSizeByte/1024;
             MinFileSize = MinFileSizeByte / 1024;
-            DPI = string.IsNullOrEmpty(_DPI) ? 300 : Convert.ToInt32(_DPI);
+            DPI = string.IsNullOrEmpty(_DPI) ? ConstValues.DefaultDpi : Convert.ToInt32(_DPI);
             var jsonArrBackgroundColors = jObject["background_color"]?.ToString();
             if (!string.IsNullOrEmpty(jsonArrBackgroundColors))
             {

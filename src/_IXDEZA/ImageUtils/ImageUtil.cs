@@ -705,7 +705,7 @@ namespace _IXDEZA.ImageUtils
         /// <param name="height">指定高度</param>
         public static void ChangeImgSize(string sourceImagePath, string resizedImagePath, int width, int height)
         {
-            SaveToJpeg(ChangeImgSize(new Bitmap(sourceImagePath), width, height, disposeSourceImage: true), resizedImagePath, 100, disposeImage: true);
+            SaveToJpeg(ChangeImgSize(new Bitmap(sourceImagePath), width, height, disposeSourceImage: true), resizedImagePath, ConstValues.DefaultJpgQuality, disposeImage: true);
         }
 
         /// <summary>
@@ -779,7 +779,7 @@ namespace _IXDEZA.ImageUtils
         /// <param name="quality">0-100</param>
         /// <param name="dpi">dpi设定</param>
         /// <param name="disposeImage"></param>
-        public static void SaveToJpeg(Bitmap bitmap, string name, int quality = 100, int dpi = -1, bool disposeImage = false)
+        public static void SaveToJpeg(Bitmap bitmap, string name, int quality = ConstValues.DefaultJpgQuality, int dpi = -1, bool disposeImage = false)
         {
             if (File.Exists(name))
                 File.Delete(name);
@@ -816,7 +816,7 @@ namespace _IXDEZA.ImageUtils
                 maxFileSize = int.MaxValue;
             if (maxFileSize <= 0 && minFileSize <= 0)
             {
-                SaveToJpeg(bitmap, name, 100, dpi, disposeImage);
+                SaveToJpeg(bitmap, name, ConstValues.DefaultJpgQuality, dpi, disposeImage);
                 return;
             }
             // This gap keeps a padded file of minFileSize + 100 bytes below maxFileSize.
@@ -897,7 +897,7 @@ namespace _IXDEZA.ImageUtils
             Directory.CreateDirectory(Path.GetDirectoryName(name));
             if (File.Exists(name))
                 File.Delete(name);
-            SaveToJpeg(bitmap, name, 90, dpi: 300);
+            SaveToJpeg(bitmap, name, 90, dpi: ConstValues.DefaultDpi);
         }
         #endregion
 

@@ -218,7 +218,7 @@ namespace _IXDEZA.Net
                         request.Accept = "application/json";
                         request.ContentType = "application/json;charset=UTF-8";
                         // -1 selects the 30 000 ms default.
-                        request.Timeout = (timeout == -1) ? 30000 : timeout;
+                        request.Timeout = (timeout == -1) ? ConstValues.DefaultTimeOut : timeout;
                         // The shared container sends the stored cookies and takes up any cookies
                         // the response sets.
                         request.CookieContainer = cookieContainer;
@@ -450,7 +450,7 @@ namespace _IXDEZA.Net
         /// 获取基础规格
         /// </summary>
         /// <returns></returns>
-        public SpecCollection GetBasicSpecs(int maxCount = 8)
+        public SpecCollection GetBasicSpecs(int maxCount = ConstValues.BasicSpecCount)
         {
             JObject backBean = (JObject)JsonConvert.DeserializeObject(GET(GetBasicSpecsUrl));
 

@@ -12,7 +12,7 @@ namespace _IXDEZA.Print
         public int Dpi;             // 相纸扫描DPI
 
         // 根据相纸扫描图像像素尺寸生成
-        public PaperSpec (int pixelWidth, int pixelHeight, int dpi = 300)
+        public PaperSpec (int pixelWidth, int pixelHeight, int dpi = ConstValues.DefaultDpi)
         {
             this.PixelWidth = pixelWidth;
             this.PixelHeight = pixelHeight;
@@ -23,7 +23,7 @@ namespace _IXDEZA.Print
         }
 
         // 根据相纸尺寸生成
-        public PaperSpec (double mmWidth, double mmHeight, int dpi = 300)
+        public PaperSpec (double mmWidth, double mmHeight, int dpi = ConstValues.DefaultDpi)
         {
             this.MmWidth = mmWidth;
             this.MmHeight = mmHeight;
