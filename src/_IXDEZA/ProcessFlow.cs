@@ -137,7 +137,7 @@ namespace _IXDEZA
                     string tmpPath = TempFileManger.GetTempFileName(".tmp");
                     // Resizing runs on the thread pool. Setting ResizedImagePath when it finishes
                     // is what triggers the upload.
-                    ImageUtil.ChangeImgMaxSize(originalImagePath, tmpPath, 2000, -1);
+                    ImageUtil.ChangeImgMaxSize(originalImagePath, tmpPath, ConstValues.MaxUploadImageSize, -1);
                     ResizedImagePath = tmpPath;
                 });
             }
@@ -188,10 +188,9 @@ namespace _IXDEZA
                 // step. The worker's cache look-up and cache write take the same lock.
                 lock (ListFblevel)
                 {
-                    string path = ConstValues.TempPath + "\\cache";
-                    if(System.IO.Directory.Exists(path))
+                    if(System.IO.Directory.Exists(CachedPath))
                     {
-                        DirectoryInfo direction = new DirectoryInfo(path);
+                        DirectoryInfo direction = new DirectoryInfo(CachedPath);
                         direction.Delete(true);
                     }
                     ListFblevel.Clear();
@@ -450,14 +449,14 @@ namespace _IXDEZA
                 MaskVisible = true;
                 GetFinalIDPhoto();
                 ImageUtil.SaveToPng(orgCutBmpFinal, Path.Combine(selectDir, OrgCutImageName), -1);
-                ImageUtil.SaveToJpeg(finalpic, Path.Combine(selectDir, LargeIDPhotoName), 100, dpi: spec.DPI);
+                ImageUtil.SaveToJpeg(finalpic, Path.Combine(selectDir, LargeIDPhotoName), ConstValues.DefaultJpgQuality, dpi: spec.DPI);
                 //变化的尺寸也有DPI值
                 Bitmap changedSizeAndDPI = ImageUtil.ChangeImgSize(finalpic, this.Spec.PixelWidth, this.Spec.PixelHeight, PixelFormat.Undefined, false);
                 // Only the spec-size photo is encoded within the spec's minimum and maximum file
                 // size in bytes.
                 ImageUtil.SaveToJpeg(changedSizeAndDPI, Path.Combine(selectDir, ActualIDphotoName), spec.MinFileSizeByte, spec.MaxFileSizeByte, spec.DPI);
                 Bitmap compositionBmp = CompositionTool.Composition(changedSizeAndDPI, spec.DPI);
-                ImageUtil.SaveToJpeg(compositionBmp, Path.Combine(selectDir, CompositionedidPhotoName), 100, dpi: spec.DPI);
+                ImageUtil.SaveToJpeg(compositionBmp, Path.Combine(selectDir, CompositionedidPhotoName), ConstValues.DefaultJpgQuality, dpi: spec.DPI);
                 changedSizeAndDPI.Dispose();
                 compositionBmp.Dispose();
                 MaskVisible = false;
@@ -516,33 +515,32 @@ namespace _IXDEZA
         {
             get
             {
-                return string.Format("原图抠图.png");
+                return ConstValues.OrgCutImageName;
             }
         }
         private string LargeIDPhotoName
         {
             get
             {
-                return string.Format("{0}-{1}-原始尺寸.jpg", spec.Name, SelectBackground.Name);
+                return string.Format(ConstValues.LargeIDPhotoName, spec.Name, SelectBackground.Name);
             }
         }
         private string ActualIDphotoName
         { 
             get 
             {
-                return string.Format("{0}-{1}.jpg", spec.Name, SelectBackground.Name);
+                return string.Format(ConstValues.ActualIDphotoName, spec.Name, SelectBackground.Name);
             }
         }
         private string CompositionedidPhotoName
         {
             get
             {
-                return string.Format("{0}-{1}-排版.jpg", spec.Name, SelectBackground.Name);
+                return string.Format(ConstValues.CompositionedidPhotoName, spec.Name, SelectBackground.Name);
             }
         }
         private void GetOriginalCutThumb()
         {
-            DateTime dt = DateTime.Now;
             string originalCutThumb = cookiedHttp.GetOriginalCutThumb(ossKey);//这个链接GetOriginalCutThumb抠图结果
             using (MemoryStream ms = new MemoryStream(new WebClient().DownloadData(originalCutThumb)))
             {
@@ -556,7 +554,6 @@ namespace _IXDEZA
         private void GetIDPhotoWM()
         {
             Logger.Log("GetIDPhotoWM " + this.Spec.ID);
-            DateTime dt = DateTime.Now;
             //这个链接可得大头照预览以及它自己的拆分
             Tuple<string, string, Rectangle> returndata = cookiedHttp.GetIDPhotoWM(ossKey, this.Spec.ID, FBLevel);
             string idpFgUrl = returndata.Item1;
@@ -663,7 +660,6 @@ namespace _IXDEZA
                     if (needUpload)
                     {
                         needUpload = false;
-                        DateTime dt = DateTime.Now;
                         ossKey = cookiedHttp.UploadPictrue(ResizedImagePath);//如果重复上传同一张图片，返回已上传到服务器上的这个图片的信息
                         needOriginalCutThumb = true;
                     }
