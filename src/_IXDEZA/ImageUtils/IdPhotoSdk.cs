@@ -64,7 +64,7 @@ namespace _IXDEZA.ImageUtils
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void Initialize()
         {
-            bool flag = false;
+            bool lockTaken = false;
             // The handle is set from zero to a created value, and only Dispose sets it back to
             // zero, so a nonzero value lets callers skip the lock.
             if (_Handle != IntPtr.Zero)
@@ -72,9 +72,9 @@ namespace _IXDEZA.ImageUtils
 
             try
             {
-                // flag becomes true only once the lock is held, so the finally block releases only
-                // a lock that was taken.
-                Monitor.Enter(_objectLckSDK, ref flag);
+                // lockTaken becomes true only once the lock is held, so the finally block releases
+                // only a lock that was taken.
+                Monitor.Enter(_objectLckSDK, ref lockTaken);
                 // Checked again under the lock because another thread may have created the handle
                 // after the check above.
                 if (_Handle == IntPtr.Zero)
@@ -83,7 +83,7 @@ namespace _IXDEZA.ImageUtils
             }
             finally
             {
-                if (flag)
+                if (lockTaken)
                     Monitor.Exit(_objectLckSDK);
             }
         }
