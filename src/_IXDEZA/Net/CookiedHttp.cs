@@ -108,7 +108,7 @@ namespace _IXDEZA.Net
                 return domain + "cut_pic";
             }
         }
-        private static string GetSet_beautiful
+        private static string SetBeautifulUrl
         {
             get
             {
@@ -583,7 +583,7 @@ namespace _IXDEZA.Net
                 string.Format("\"key\": \"{0}\",\"color\":{1},\"skinwhite\":{2},\"skinsoft\":{3},\"faultremove\":{4},\"eyebrow\":{5},\"lefteye_large\":{6},\"righteye_large\":{7},\"mouthlarge\":{8},\"contour\":{9},\"remove_unbalancelight\":{10}",
                 key, colData, fbl.skinwhite, fbl.skinsoft, fbl.Quban, fbl.Eyebrow, fbl.leyelarge, fbl.reyelarge, fbl.mouthlarge, fbl.facelift, fbl.Yinyang) +
                 @"}";
-            string v = POST(GetSet_beautiful, parameter);
+            string v = POST(SetBeautifulUrl, parameter);
 
             readcode(v);
             JObject backBean = (JObject)JsonConvert.DeserializeObject(v);
