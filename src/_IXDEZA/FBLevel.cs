@@ -23,7 +23,6 @@ namespace _IXDEZA
         /// </summary>
         public FBLevel(double degree)
         {
-            // Assign fields.
             leyelarge = degree;
             reyelarge = degree;
             mouthlarge = degree;
@@ -42,7 +41,6 @@ namespace _IXDEZA
         /// </summary>
         public FBLevel(double leyelarge , double reyelarge , double mouthlarge , double skinwhite , double skinsoft , double coseye , double facelift , double Eyebrow , double Quban , double Yinyang)
         {
-            // Assign fields.
             this.leyelarge = leyelarge;
             this.reyelarge = reyelarge;
             this.mouthlarge = mouthlarge;
