@@ -160,7 +160,7 @@ namespace _IXDEZA
                 using (FileStream fs = new FileStream(ResizedImagePath, FileMode.Open))
                 {
                     Bitmap bmp = new Bitmap(fs);
-                    ((App)Application.Current)?.Dispatcher.Invoke(() =>
+                    Application.Current?.Dispatcher.Invoke(() =>
                     {
                         OriginalImageThumb = ImageUtil.BitmapToTransformedBS(bmp);
                     });

@@ -626,7 +626,7 @@ namespace _IXDEZA.Net
             int state = Convert.ToInt32(backBean["code"].ToString());
             if (state != 200)
             {
-                throw new HttpException(Convert.ToInt32(backBean["code"].ToString()), backBean["msg"].ToString());
+                throw new HttpException(state, backBean["msg"].ToString());
             }
 
         }
